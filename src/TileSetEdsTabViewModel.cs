@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 
 using ChemiSemSal.Utilities;
 
-using Maps.Common.Collections;
-using Maps.Common.Extensions;
 using Maps.Common.PerseusBase;
 using Maps.LoggingService;
 using Maps.Plugin.ChemiSem.Manager;

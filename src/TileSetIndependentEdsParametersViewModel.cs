@@ -2,15 +2,12 @@ using System;
 using System.Linq;
 
 using Maps.Common;
-using Maps.Common.Extensions;
 using Maps.Common.PerseusBase;
-using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services.Layers;
 using Maps.Plugins.Services.Layers.DataCache;
-using Maps.ViewModels;
 using Maps.LoggingService;
 using Maps.Plugin.ChemiSem.Manager;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;

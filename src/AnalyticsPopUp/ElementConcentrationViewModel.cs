@@ -43,7 +43,7 @@ public class ElementConcentrationViewModel : ViewModelBase
 
     public List<ElementConcentrationDefinition> ElementConcentrationDefinitions
     {
-        get => Get<ElementConcentrationDefinition>();
+        get => Get<List<ElementConcentrationDefinition>>();
         set => Set(value);
     }
 
@@ -72,8 +72,8 @@ public class ElementConcentrationViewModel : ViewModelBase
 
     public ObservableCollection<Parameter<QuantMapsType>> QuantMapsTypes { get; } = new()
     {
-        new Parameter<QuantMapsType>(QuantMapsType.Wt, "Wt%"),
-        new Parameter<QuantMapsType>(QuantMapsType.At, "At%")
+        new Parameter<QuantMapsType>(QuantMapsType.WeightPercentage, "Wt%"),
+        new Parameter<QuantMapsType>(QuantMapsType.AtomicPercentage, "At%")
     };
 
     public bool IsLoading

@@ -10,8 +10,6 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services.Layers.DataCache;
 using System;
-using Maps.Plugins.DataTypes;
-using Maps.Common.Extensions;
 
 namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
 {

@@ -38,13 +38,13 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
 
         public ObservableCollection<Parameter<QuantMapsType>> QuantMapsTypes { get; } = new ObservableCollection<Parameter<QuantMapsType>>()
         {
-            new Parameter<QuantMapsType>(Maps.Plugin.ChemiSem.Manager.Interfaces.QuantMapsType.Atomic, "Atomic Percentage"),
-            new Parameter<QuantMapsType>(Maps.Plugin.ChemiSem.Manager.Interfaces.QuantMapsType.Weight, "Weight Percentage")
+            new Parameter<QuantMapsType>(Maps.Plugin.ChemiSem.Manager.Interfaces.QuantMapsType.AtomicPercentage, "Atomic Percentage"),
+            new Parameter<QuantMapsType>(Maps.Plugin.ChemiSem.Manager.Interfaces.QuantMapsType.WeightPercentage, "Weight Percentage")
         };
 
         public ObservableCollection<Parameter<SegmentationType>> SegmentationTypes { get; } = new ObservableCollection<Parameter<SegmentationType>>()
         {
-            new Parameter<SegmentationType>(Maps.Plugin.ChemiSem.Manager.Interfaces.SegmentationType.Object, "Object-based"),
+            new Parameter<SegmentationType>(Maps.Plugin.ChemiSem.Manager.Interfaces.SegmentationType.ObjectBased, "Object-based"),
             new Parameter<SegmentationType>(Maps.Plugin.ChemiSem.Manager.Interfaces.SegmentationType.Regular, "Regular")
         };
 
