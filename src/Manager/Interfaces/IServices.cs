@@ -62,6 +62,8 @@ namespace Maps.Plugin.ChemiSem.Manager.Interfaces
     public interface IEdsTileProcessing
     {
         event EventHandler TileProcessingFinished;
+
+        void ProcessTile(ITileLayer tileLayer, ITile tile);
     }
 
     public interface IEdsAcquisitionService
