@@ -527,7 +527,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
       }
 
       //Begin processing
-      if (dif.AnyReprocessRequested || dif.DeleteEdsDataRequested || dif.NotProcessed)
+      if (!EdsParameters.EdsProcessingCompleted || dif.AnyReprocessRequested || dif.DeleteEdsDataRequested || dif.NotProcessed)
       {
         // A reprocessing job for this tile set that was created and could start but has not run
         // yet is dequeued first. Only the newest parameters then get queued, and repeated clicks

@@ -230,10 +230,9 @@ public class ElementConcentrationViewModel : ViewModelBase
             if (CurrentLayer is ITileLayer tileLayer)
             {
                 // Prefers the last selected tile that is queued or acquired, otherwise the first
-                // such tile in the layer. Last and First throw if no tile matches.
-                CurrentTile = selectionService.SelectedTiles.Any()
-                    ? selectionService.SelectedTiles.Last(t => t.Queued || t.Acquired)
-                    : tileLayer.Tiles.First(t => t.Queued || t.Acquired);
+                // such tile in the layer, or none.
+                CurrentTile = selectionService.SelectedTiles.LastOrDefault(t => t.Queued || t.Acquired)
+                    ?? tileLayer.Tiles.FirstOrDefault(t => t.Queued || t.Acquired);
             }
             else
             {
@@ -257,7 +256,7 @@ public class ElementConcentrationViewModel : ViewModelBase
                 // unacquired tile is then handled by the validation messages.
                 CurrentTile = selectionService.SelectedTiles.Any()
                 ? selectionService.SelectedTiles.Last()
-                : tileLayer.Tiles.First(t => t.Queued || t.Acquired);
+                : tileLayer.Tiles.FirstOrDefault(t => t.Queued || t.Acquired);
 
                 UpdateState();
             }

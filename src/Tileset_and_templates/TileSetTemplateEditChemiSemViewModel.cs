@@ -153,7 +153,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
                 }
 
             }
-            SetOtherParameters();
+            if (EdsParameters != null) SetOtherParameters();
         }
 
         /// <summary>
