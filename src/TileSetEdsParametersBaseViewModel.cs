@@ -44,8 +44,9 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         protected virtual void Initialize(ITileLayer tileLayer)
         {
             CurrentTileLayer = tileLayer;
-            PrepareParameters();
+            // The EDS map size comes first: PrepareParameters works the times out from it.
             EvaluateResolution();
+            PrepareParameters();
             UpdateState();
             AddRules();
         }
