@@ -44,9 +44,8 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         protected virtual void Initialize(ITileLayer tileLayer)
         {
             CurrentTileLayer = tileLayer;
-            // The EDS map size comes first: PrepareParameters works the times out from it.
-            EvaluateResolution();
             PrepareParameters();
+            EvaluateResolution();
             UpdateState();
             AddRules();
         }
@@ -177,8 +176,13 @@ namespace Maps.Plugin.ChemiSem.ViewModels
 
         protected void EvaluateResolution()
         {
+            EdsMapResolution = CalculateEdsMapResolution();
+        }
+
+        private ScanResolution CalculateEdsMapResolution()
+        {
             var scan = SemApiAcquisitionParameters?.ScanResolution ?? default;
-            EdsMapResolution = new ScanResolution(scan.Width / (int)Resolution, scan.Height / (int)Resolution);
+            return new ScanResolution(scan.Width / (int)Resolution, scan.Height / (int)Resolution);
         }
 
         /// <summary>
@@ -189,7 +193,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         {
             var pixels = EdsParameters?.CombineWithBseAcquisition == true
                 ? SemApiAcquisitionParameters?.ScanResolution ?? default
-                : EdsMapResolution;
+                : CalculateEdsMapResolution();
             FrameTime = dwell * pixels.Width * pixels.Height;
             AcquisitionTime = FrameTime * numberOfFrames;
         }
