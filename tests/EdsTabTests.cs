@@ -14,7 +14,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void SetUpMakesParametersAndEditor_LockJobOrAcquiredTileBlocksIt()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var layer = new TileLayer(2, 2);
             using var tab = h.Tab(layer);
             Assert.True(tab.CanSetupEds);
@@ -40,7 +40,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void ProcessingOptionsChangeParametersAndSpaceEstimates()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var layer = new TileLayer(2, 3);
             using var tab = h.Tab(layer);
             tab.PerformEdsAcquisition = true;
@@ -62,23 +62,23 @@ namespace Maps.Plugin.ChemiSem.Tests
             tab.ElementSettingsParameterViewModel.Elements = new() { "Fe", "Si" };
             ((TileSetEdsParametersBaseViewModel)tab.TileSetEdsParametersViewModel).Resolution = ResolutionFactor.Half;
             long Map(int tiles) => tiles * (1024 / 2) * (768 / 2) * 2 * ChemiSemTileLayerManager.QuantMapBytesPerPixel;
-            Assert.True(Host.Wait(() => tab.QuantMapSpaceEstimation == Map(6) && tab.CountMapSpaceEstimation == null
+            Assert.True(EdsHost.Wait(() => tab.QuantMapSpaceEstimation == Map(6) && tab.CountMapSpaceEstimation == null
                 && tab.EdsDataSpaceEstimation == 6L * 512 * 384 * ChemiSemTileLayerManager.RawEdsDataBytesPerPixel));
 
             var resets = 0;
             h.Stats.OnMapsEstimatesChanged += (s, e) => resets++;
             layer.Rows = 3;
             Assert.Equal(1, resets);
-            Assert.True(Host.Wait(() => tab.QuantMapSpaceEstimation == Map(9)));
+            Assert.True(EdsHost.Wait(() => tab.QuantMapSpaceEstimation == Map(9)));
         }
 
         [Fact]
         public void CompletedTileSetIsReprocessedRecolouredAndReverted()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 2, 2);
             ChemiSemTileLayerManager.ApplyAnalysisParameters(p);
-            var channel = new ChannelDefinition("Fe", Host.Red, new Dictionary<string, string> { ["Element"] = "Fe" });
+            var channel = new ChannelDefinition("Fe", EdsHost.Red, new Dictionary<string, string> { ["Element"] = "Fe" });
             layer.ChannelDefinitions.Add(channel);
             using var tab = h.Tab(layer, "y\ny\ny\nn\ny\n");
             var process = tab.ProcessEdsAnalysisCommand;
@@ -86,7 +86,7 @@ namespace Maps.Plugin.ChemiSem.Tests
             Assert.False(process.CanExecute(null));
 
             tab.ElementSettingsParameterViewModel.Elements = new() { "Fe", "Si" };
-            Assert.True(Host.Wait(() => process.CanExecute(null)));
+            Assert.True(EdsHost.Wait(() => process.CanExecute(null)));
             process.Execute(null);
             var first = h.Proc.FindJob<IEdsReprocessingJob>(j => true);
             process.Execute(null);
@@ -96,22 +96,22 @@ namespace Maps.Plugin.ChemiSem.Tests
             h.Proc.RunQueue();
             Assert.Equal(1, runs);
             Assert.True(a.CompareTo(p.EdsAnalysisParametersProcessed).Equal && p.EdsProcessingCompleted);
-            Assert.True(Host.Wait(() => !process.CanExecute(null)));
+            Assert.True(EdsHost.Wait(() => !process.CanExecute(null)));
 
-            a.ElementColors = new Dictionary<int, Color> { [14] = Host.Red, [26] = Host.Blue };
-            Assert.True(Host.Wait(() => process.CanExecute(null)));
+            a.ElementColors = new Dictionary<int, Color> { [14] = EdsHost.Red, [26] = EdsHost.Blue };
+            Assert.True(EdsHost.Wait(() => process.CanExecute(null)));
             process.Execute(null);
-            Assert.Equal(Host.Blue, channel.IntensityColor);
+            Assert.Equal(EdsHost.Blue, channel.IntensityColor);
             Assert.Null(h.Proc.FindJob<IEdsReprocessingJob>(j => true));
-            Assert.True(Host.Wait(() => !process.CanExecute(null)));
+            Assert.True(EdsHost.Wait(() => !process.CanExecute(null)));
 
             tab.StoreEdsData = false;
-            Assert.True(Host.Wait(() => process.CanExecute(null)));
+            Assert.True(EdsHost.Wait(() => process.CanExecute(null)));
             process.Execute(null);
             Assert.Contains("cannot be reprocessed again", h.Dialog.Texts[^1]);
             Assert.Null(h.Proc.FindJob<IEdsReprocessingJob>(j => true));
             Assert.True(p.EdsAnalysisParametersProcessed.StoreEdsData);
-            Assert.True(Host.Wait(() => tab.RevertEdsAnalysisParametersCommand.CanExecute(null)));
+            Assert.True(EdsHost.Wait(() => tab.RevertEdsAnalysisParametersCommand.CanExecute(null)));
             tab.RevertEdsAnalysisParametersCommand.Execute(null);
             Assert.True(tab.StoreEdsData && a.CompareTo(p.EdsAnalysisParametersProcessed).Equal);
         }

@@ -13,16 +13,16 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void SelectedTileSetListsItsElementConcentrations()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 2, 1);
             p.EdsAnalysisParameters.Elements = new() { 14, 26 };
             p.EdsAnalysisParameters.QuantMapsType = QuantMapsType.AtomicPercentage;
             h.Quant.RecordIntensities(layer.Tiles[0], new() { [14] = 1, [26] = 3 });
             using var vm = h.Popup();
             h.Selection.CurrentLayer = layer;
-            Assert.True(Host.Wait(() => vm.QuantType != null));
+            Assert.True(EdsHost.Wait(() => vm.QuantType != null));
             Assert.Equal(new[] { "Si:25", "Fe:75" }, vm.ElementConcentrationDefinitions.Select(d => $"{d.ElementName}:{d.Concentration}"));
-            Assert.Equal(Host.Red, vm.ElementConcentrationDefinitions[1].ElementColor);
+            Assert.Equal(EdsHost.Red, vm.ElementConcentrationDefinitions[1].ElementColor);
             Assert.Equal("At%", vm.QuantType);
         }
 
@@ -36,7 +36,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [InlineData("no data", "No EDS data was acquired for this tile")]
         public void EachValidationRuleShowsItsMessage(string fault, string message)
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 2, 1);
             var a = p.EdsAnalysisParameters;
             var tile = (Tile)layer.Tiles[1];
@@ -58,9 +58,9 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void StitchedLayerListsItsQuantChannels_AndFollowsTheirColour()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var layer = new ImageLayer();
-            ChannelDefinition Channel(string name, string element, bool quant) => new(name, Host.Red, quant
+            ChannelDefinition Channel(string name, string element, bool quant) => new(name, EdsHost.Red, quant
                 ? new Dictionary<string, string> { ["Element"] = element, ["QuantType"] = "WeightPercentage", ["MaxValue"] = "100", ["Normalized"] = "True" }
                 : new Dictionary<string, string> { ["Element"] = element });
             var fe = Channel("Fe", "Fe", true);
@@ -70,11 +70,11 @@ namespace Maps.Plugin.ChemiSem.Tests
             h.Quant.RecordIntensities(layer, new() { [8] = 1, [26] = 1 });
             using var vm = h.Popup(stitched: true);
             h.Selection.CurrentLayer = layer;
-            Assert.True(Host.Wait(() => vm.QuantType != null));
+            Assert.True(EdsHost.Wait(() => vm.QuantType != null));
             Assert.Equal(new[] { "Fe:50", "O:50" }, vm.ElementConcentrationDefinitions.Select(d => $"{d.ElementName}:{d.Concentration}"));
             Assert.Equal("Wt%", vm.QuantType);
-            fe.IntensityColor = Host.Blue;
-            Assert.Equal(Host.Blue, vm.ElementConcentrationDefinitions[0].ElementColor);
+            fe.IntensityColor = EdsHost.Blue;
+            Assert.Equal(EdsHost.Blue, vm.ElementConcentrationDefinitions[0].ElementColor);
         }
     }
 }

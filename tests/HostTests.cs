@@ -20,7 +20,7 @@ using Maps.Plugins.Services.Layers.DataCache;
 namespace Maps.Plugin.ChemiSem.Tests
 {
     // The host's services, joined as the host joins them.
-    public class Host
+    public class EdsHost
     {
         public readonly TileLayerDataCache<EdsParameters> Cache = new();
         public readonly JobDirector Acq = new(), Proc = new();
@@ -37,7 +37,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         public RecordingDialog Dialog;
         public readonly TranslationService Tr = new(Path.Combine(AppContext.BaseDirectory, "Translations.txt"));
 
-        public Host()
+        public EdsHost()
         {
             Logger = new(Log);
             Manager = new(Cache, Proc, Channels);

@@ -11,7 +11,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void MapEstimateCountsAllTilesOnlyOnReprocess_RawNullUnstored()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(2, 2, 0);
             p.Resolution = ResolutionFactor.Quarter;
             p.ProcessedTiles = 3;
@@ -27,7 +27,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void ValidationWarnsOfADwellOutsideTheLimits()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 1, 0);
             var validation = new ChemiSemTileLayerValidation(h.Cache, h.Logger);
             validation.WatchOverTileLayer(layer);
@@ -39,7 +39,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void TileProcessingAppliesParametersOnceAllAcquiredTilesAre()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 2, 1);
             var finished = 0;
             h.TileProcessing.TileProcessingFinished += (s, e) => finished++;
@@ -55,7 +55,7 @@ namespace Maps.Plugin.ChemiSem.Tests
         [Fact]
         public void ReprocessingKeepsAHeldBackJobAndQueuesItsOwn()
         {
-            var h = new Host();
+            var h = new EdsHost();
             var (layer, p) = h.EdsLayer(1, 1, 1);
             ChemiSemTileLayerManager.ApplyAnalysisParameters(p);
             var held = new EdsReprocessingJob(layer) { CanBeStarted = false };
