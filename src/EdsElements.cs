@@ -77,18 +77,17 @@ namespace Maps.Plugin.ChemiSem.ViewModels
                     convartedElements.Add(convertedNumbEl);
                 }
             }
-            // Stored element numbers are kept in ascending order regardless of input order.
-            this.edsAnalysisParameters.Elements = convartedElements.OrderBy(e => e).ToList();
-            return true;
+            // Stored element numbers are kept in ascending order regardless of input order. With no
+            // parameter source nothing is stored and false is returned.
+            this.edsAnalysisParameters?.Elements = convartedElements.OrderBy(e => e).ToList();
+            return this.edsAnalysisParameters != null;
         }
 
         /// <inheritdoc/>
         public Dictionary<string, System.Windows.Media.Color> GetElementColors()
         {
             Dictionary<string, System.Windows.Media.Color> result = new Dictionary<string, System.Windows.Media.Color>();
-            // Unlike GetElements, this dereferences the analysis parameters without a null check,
-            // so it needs a non-null parameter source.
-            if (this.edsAnalysisParameters.ElementColors != null)
+            if (this.edsAnalysisParameters?.ElementColors != null)
             {
                 foreach (KeyValuePair<int, System.Windows.Media.Color> entry in this.edsAnalysisParameters.ElementColors)
                 {
@@ -118,9 +117,9 @@ namespace Maps.Plugin.ChemiSem.ViewModels
             }
 
             // The colour map is rebuilt in ascending key order and replaces the previous one
-            // entirely.
-            this.edsAnalysisParameters.ElementColors = convartedColors.OrderBy(e => e.Key).ToDictionary(kv=> kv.Key, kv => kv.Value);
-            return true;
+            // entirely; with no parameter source nothing is stored and false is returned.
+            this.edsAnalysisParameters?.ElementColors = convartedColors.OrderBy(e => e.Key).ToDictionary(kv=> kv.Key, kv => kv.Value);
+            return this.edsAnalysisParameters != null;
         }
         #endregion // IEdsElements
 

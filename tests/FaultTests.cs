@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Maps.Plugin.ChemiSem.Manager;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
@@ -45,6 +46,9 @@ namespace Maps.Plugin.ChemiSem.Tests
 
             Assert.False(page.PerformEdsAcquisition);
             Assert.Null(page.EdsParametersViewModel);
+            Assert.Empty(page.ElementSettingsParameterViewModel.ElementColors);
+            page.ElementSettingsParameterViewModel.Elements = new List<string> { "Fe" };
+            Assert.Empty(page.ElementSettingsParameterViewModel.Elements);
             page.Dispose();
         }
     }
