@@ -144,9 +144,10 @@ namespace Maps.Plugins.Interfaces.Services
 
     public class LayersManagerService : ILayersManagerService
     {
-        public event EventHandler<TileLayerEventArgs> TileLayerReset;
-
-        public void ResetTileLayer(ITileLayer tileLayer) => TileLayerReset?.Invoke(this, new TileLayerEventArgs(tileLayer));
+        /// <summary>
+        /// Resetting a tile set is the host's; nothing here raises it.
+        /// </summary>
+        public event EventHandler<TileLayerEventArgs> TileLayerReset { add { } remove { } }
     }
 }
 
