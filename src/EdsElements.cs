@@ -45,7 +45,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
             }
         }
 
-        #region IEdsElements
+        #region IEdsTargetElements
 
         ///<inheritdoc/>
         public List<string> GetElements()
@@ -55,8 +55,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
             {
                 foreach (int element in this.edsAnalysisParameters.Elements)
                 {
-                    string convertedElement = ((Element)element).ToString();
-                    elements.Add(convertedElement);
+                    elements.Add(((Element)element).ToString());
                 }
             }
             return elements;
@@ -65,7 +64,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         ///<inheritdoc/>
         public bool TrySetElements(List<string> elements)
         {
-            List<int> convartedElements = new List<int>();
+            List<int> convertedElements = new List<int>();
             foreach (string element in elements)
             {
                 // Names that do not parse as an Element are skipped silently, yet the method still
@@ -73,13 +72,12 @@ namespace Maps.Plugin.ChemiSem.ViewModels
                 // fully invalid input therefore clears the elements.
                 if (Enum.TryParse(element, out Element convertedElement))
                 {
-                    int convertedNumbEl = (int)convertedElement;
-                    convartedElements.Add(convertedNumbEl);
+                    convertedElements.Add((int)convertedElement);
                 }
             }
             // Stored element numbers are kept in ascending order regardless of input order. With no
             // parameter source nothing is stored and false is returned.
-            this.edsAnalysisParameters?.Elements = convartedElements.OrderBy(e => e).ToList();
+            this.edsAnalysisParameters?.Elements = convertedElements.OrderBy(e => e).ToList();
             return this.edsAnalysisParameters != null;
         }
 
@@ -104,24 +102,23 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         /// <inheritdoc/>
         public bool TrySetElementColors(Dictionary<string, System.Windows.Media.Color> elementColors)
         {
-            Dictionary<int, System.Windows.Media.Color> convartedColors = new Dictionary<int, System.Windows.Media.Color>();
+            Dictionary<int, System.Windows.Media.Color> convertedColors = new Dictionary<int, System.Windows.Media.Color>();
             foreach (KeyValuePair<string, System.Windows.Media.Color> entry in elementColors)
             {
                 // Unparsable names are dropped; two names that parse to the same Element make Add
                 // throw.
                 if (Enum.TryParse(entry.Key, out Element convertedElement))
                 {
-                    int convertNumValue = (int)convertedElement;
-                    convartedColors.Add(convertNumValue, entry.Value);
+                    convertedColors.Add((int)convertedElement, entry.Value);
                 }
             }
 
             // The colour map is rebuilt in ascending key order and replaces the previous one
             // entirely; with no parameter source nothing is stored and false is returned.
-            this.edsAnalysisParameters?.ElementColors = convartedColors.OrderBy(e => e.Key).ToDictionary(kv=> kv.Key, kv => kv.Value);
+            this.edsAnalysisParameters?.ElementColors = convertedColors.OrderBy(e => e.Key).ToDictionary(kv=> kv.Key, kv => kv.Value);
             return this.edsAnalysisParameters != null;
         }
-        #endregion // IEdsElements
+        #endregion // IEdsTargetElements
 
         private void EdsAnalysisParameters_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
