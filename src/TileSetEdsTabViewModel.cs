@@ -290,7 +290,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
       statisticsService.OnRawDataEstimateChanged += StatisticsService_OnRawDataEstimateChanged;
 
       ProcessEdsAnalysisCommand = new MapsCommand(_ => { ProcessTileLayer(); }, () => CanReprocessEdsData);
-      RevertEdsAnalysisParametersCommand = new MapsCommand(_ => { RevertEdsAnalysisParameters(); }, () => CanRevertEdsData);
+      RevertEdsAnalysisParametersCommand = new MapsCommand(_ => { RevertEdsAnalysisParameters(); }, () => canRevertEdsData);
       AddRules();
       // This runs last, after the commands and rules exist, because it raises property changes and
       // evaluates the command states.
@@ -451,7 +451,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         // tile set; its flags decide both command states below and which branch ProcessTileLayer
         // takes.
         var dif = EdsAnalysisParameters.CompareTo(EdsParameters.EdsAnalysisParametersProcessed);
-        CanRevertEdsData =
+        canRevertEdsData =
           !TileLayerProcessing &&
           !dif.Equal &&
           !dif.NotProcessed;
@@ -468,7 +468,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
       else
       {
         CanReprocessEdsData = false;
-        CanRevertEdsData = false;
+        canRevertEdsData = false;
       }
 
       // The timers raise their Elapsed events off the UI thread, so command re-evaluation is
@@ -742,7 +742,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
 
     #region Disposable
 
-    void _diposeTimer(System.Timers.Timer timer)
+    void DisposeTimer(System.Timers.Timer timer)
     {
       if (timer != null)
       {
@@ -767,9 +767,9 @@ namespace Maps.Plugin.ChemiSem.ViewModels
         ElementSettingsParameterViewModel?.Dispose();
         EdsElements?.Dispose();
         tileLayerValidation?.UnWatchCurrentTileLayer();
-        _diposeTimer(debounceTimer);
-        _diposeTimer(debounceAnalysisTimer);
-        _diposeTimer(debounceEstimationsTimer);
+        DisposeTimer(debounceTimer);
+        DisposeTimer(debounceAnalysisTimer);
+        DisposeTimer(debounceEstimationsTimer);
       }
 
       base.OnDispose(disposing);
@@ -823,7 +823,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels
     private readonly System.Timers.Timer debounceAnalysisTimer;
     private readonly System.Timers.Timer debounceEstimationsTimer;
     private bool canReprocessEdsData;
-    private bool CanRevertEdsData;
+    private bool canRevertEdsData;
     private IEdsParametersViewModel edsParametersViewModel;
     private EdsTargetElementsViewModel edsTargetElementsViewModel;
 
