@@ -95,15 +95,15 @@ public class ElementConcentrationViewModel : ViewModelBase
             {
                 foreach (var channel in multiChannelVisibleLayer.ChannelDefinitions)
                 {
-                    channel.PropertyChanged -= ElementConcentrationViewModel_PropertyChanged;
+                    channel.PropertyChanged -= Channel_PropertyChanged;
                 }
             }
             layer = value;
-            if (layer is IMultiChannelVisibleLayer multiChannelVisibleLayer1)
+            if (layer is IMultiChannelVisibleLayer newMultiChannelVisibleLayer)
             {
-                foreach (var channel in multiChannelVisibleLayer1.ChannelDefinitions)
+                foreach (var channel in newMultiChannelVisibleLayer.ChannelDefinitions)
                 {
-                    channel.PropertyChanged += ElementConcentrationViewModel_PropertyChanged;
+                    channel.PropertyChanged += Channel_PropertyChanged;
                 }
             }
         }
@@ -140,7 +140,7 @@ public class ElementConcentrationViewModel : ViewModelBase
 
     public ElementConcentrationViewModel(IMixedLoggingService loggingService, IEdsAcquisitionService edsAcquisitionService, IDispatcherService dispatcherService, ISelectionService selectionService, IElementConcentrationService elementConcentrationService,
         ITranslationService translationService, IEdsTileProcessing edsTileProcessing, ITileLayerDataCache<EdsParameters> tileLayerDataCache, IProcessingJobDirector edsProcessingDirector, IJobDirector jobDirector, 
-        IEdsChannelsManager channelsManager, ILayersManagerService layersManagerService, bool enableQuantDataOnStitcheLayers)
+        IEdsChannelsManager channelsManager, ILayersManagerService layersManagerService, bool enableQuantDataOnStitchedLayers)
     {
         this.tileLayerDataCache = tileLayerDataCache;
         this.translationService = translationService;
@@ -154,10 +154,10 @@ public class ElementConcentrationViewModel : ViewModelBase
         this.edsAcquisitionService = edsAcquisitionService;
         this.channelsManager = channelsManager;
         this.layersManagerService = layersManagerService;
-        StitchedLayerViewEnabled = enableQuantDataOnStitcheLayers;
+        StitchedLayerViewEnabled = enableQuantDataOnStitchedLayers;
         layersManagerService.TileLayerReset += LayersManagerService_TileLayerReset;
         tileLayerDataCache.LayerDataCreated += TileLayerDataCache_LayerDataCreated;
-        this.selectionService.SelectedTilesChanged += SelectionService_CurrentTilesChanged;
+        this.selectionService.SelectedTilesChanged += SelectionService_SelectedTilesChanged;
         this.selectionService.CurrentLayerChanged += SelectionService_CurrentLayerChanged;
         this.edsTileProcessing.TileProcessingFinished += EdsTileProcessing_TileProcessingFinished;
         this.edsProcessingDirector.JobCompleted += EdsProcessingDirector_JobCompleted;
@@ -246,7 +246,7 @@ public class ElementConcentrationViewModel : ViewModelBase
     }
 
     // We listen to this when we select diferent tile in the same layer
-    private void SelectionService_CurrentTilesChanged(object sender, EventArgs e)
+    private void SelectionService_SelectedTilesChanged(object sender, EventArgs e)
     {
         if (selectionService.CurrentLayer is not null)
         {
@@ -263,7 +263,7 @@ public class ElementConcentrationViewModel : ViewModelBase
         }
     }
 
-    private void ElementConcentrationViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+    private void Channel_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         if (CurrentLayer is IMultiChannelVisibleLayer)
         {
