@@ -65,7 +65,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
                                                            IMixedLoggingService loggingService,
                                                            IDispatcherService dispatcherService,
                                                            ISelectionService selectionService,
-                                                           bool TemplateIsNew)
+                                                           bool templateIsNew)
         {
             this.selectionService = selectionService;
             this.dispatcherService = dispatcherService;
@@ -74,7 +74,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
             this.dialogFactoryService = dialogFactoryService;
             this.dialogService = dialogService;
             this.processingJobDirector = processingJobDirector;
-            this.TemplateIsNew = TemplateIsNew;
+            this.TemplateIsNew = templateIsNew;
             Initialize(semTemplateData);
         }
 
@@ -82,9 +82,9 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
         /// Acquisition parameters must exist before the EDS data and view models are built, because
         /// both read them.
         /// </summary>
-        private void Initialize(ITileSetTemplate SemTemplateData)
+        private void Initialize(ITileSetTemplate semTemplateData)
         {
-            Template = SemTemplateData;
+            Template = semTemplateData;
 
             SemApiAcquisitionParameters = SemApi.Current.SemTileSetInfo.GetTemplateAcquisitionParameters(Template);
 
@@ -109,7 +109,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
             ElementSettingsParameterViewModel = new EdsTargetElementsViewModel(new EdsElements(EdsParameters, TemplateTileLayer, processingJobDirector, dialogService),
                                                                                        dialogFactoryService,
                                                                                        true,
-                                                                                       SolidColorPalette.Colors.Select(c => System.Windows.Media.Color.FromRgb(c.R, c.G, c.B)).ToList<System.Windows.Media.Color>());
+                                                                                       SolidColorPalette.Colors.Select(c => System.Windows.Media.Color.FromRgb(c.R, c.G, c.B)).ToList());
             SetEdsParametersViewModel();
         }
 
@@ -212,7 +212,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
         /// A square scan resolution disables EDS, and as a side effect also turns acquisition off
         /// in the stored parameters.
         /// </summary>
-        private bool ValidatetForBigSnapshot()
+        private bool ValidateForBigSnapshot()
         {
             ScanResolution scanResolution = SemApiAcquisitionParameters.ScanResolution;
             if (scanResolution.Width == scanResolution.Height)
@@ -329,7 +329,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
         /// EDS is never available for factory templates, and is unavailable for square scan
         /// resolutions.
         /// </summary>
-        public bool IsEdsTabEnabled { get => ValidateForFactoryTemplate() && ValidatetForBigSnapshot(); }
+        public bool IsEdsTabEnabled { get => ValidateForFactoryTemplate() && ValidateForBigSnapshot(); }
         private bool TemplateIsNew { get; set; }
 
         public ISemApiAcquisitionParameters SemApiAcquisitionParameters
