@@ -33,8 +33,8 @@ namespace Maps.Plugin.ChemiSem.ViewModels
 
             // The properties are announced by hand because the direct field writes above raise no
             // change notification.
-            this.OnPropertyChanged($"{nameof(DwellTime)}");
-            this.OnPropertyChanged($"{nameof(FrameTime)}");
+            this.OnPropertyChanged(nameof(DwellTime));
+            this.OnPropertyChanged(nameof(FrameTime));
 
             this.CalculateTimeFromDwell(this.dwellTime);
         }

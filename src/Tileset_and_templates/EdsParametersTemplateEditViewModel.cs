@@ -88,7 +88,7 @@ namespace Maps.Plugin.ChemiSem.ViewModels.Tileset_and_templates
         /// </summary>
         protected override void OnDwellTimeSet(double value)
         {
-            if (ValidateDwell(value, out var _))
+            if (ValidateDwell(value, out _))
             {
                 base.OnDwellTimeSet(value);
                 // In combined mode the EDS dwell and the image scan dwell are one setting, so the
